@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace SilverRL;
+
+public partial class App : Application;
