@@ -105,16 +105,16 @@ internal static class GamePaths
             return null;
         }
         // Trailing separators are trimmed first, otherwise GetFileName of "...\TAGame\" would be
-        // empty and no folder name would match.
+        // empty and no folder name would match, and GetDirectoryName would only drop the separator.
         var name = Path.GetFileName(p.TrimEnd('\\', '/'));
         if (name.Equals("CookedPCConsole", StringComparison.OrdinalIgnoreCase))
             return CookedFrom(Path.GetFullPath(Path.Combine(p, "..", "..")));
         if (name.Equals("TAGame", StringComparison.OrdinalIgnoreCase))
-            return CookedFrom(Path.GetDirectoryName(p)!);
+            return CookedFrom(Path.GetDirectoryName(p.TrimEnd('\\', '/'))!);
         if (name.Equals("Win64", StringComparison.OrdinalIgnoreCase))
             return CookedFrom(Path.GetFullPath(Path.Combine(p, "..", "..")));
         if (name.Equals("Binaries", StringComparison.OrdinalIgnoreCase))
-            return CookedFrom(Path.GetDirectoryName(p)!);
+            return CookedFrom(Path.GetDirectoryName(p.TrimEnd('\\', '/'))!);
         // The last fallbacks accept a parent folder or a Steam library root as well as the game
         // folder itself.
         return CookedFrom(p)
