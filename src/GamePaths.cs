@@ -106,15 +106,16 @@ internal static class GamePaths
         }
         // Trailing separators are trimmed first, otherwise GetFileName of "...\TAGame\" would be
         // empty and no folder name would match, and GetDirectoryName would only drop the separator.
-        var name = Path.GetFileName(p.TrimEnd('\\', '/'));
+        var trimmed = p.TrimEnd('\\', '/');
+        var name = Path.GetFileName(trimmed);
         if (name.Equals("CookedPCConsole", StringComparison.OrdinalIgnoreCase))
             return CookedFrom(Path.GetFullPath(Path.Combine(p, "..", "..")));
         if (name.Equals("TAGame", StringComparison.OrdinalIgnoreCase))
-            return CookedFrom(Path.GetDirectoryName(p.TrimEnd('\\', '/'))!);
+            return CookedFrom(Path.GetDirectoryName(trimmed)!);
         if (name.Equals("Win64", StringComparison.OrdinalIgnoreCase))
             return CookedFrom(Path.GetFullPath(Path.Combine(p, "..", "..")));
         if (name.Equals("Binaries", StringComparison.OrdinalIgnoreCase))
-            return CookedFrom(Path.GetDirectoryName(p.TrimEnd('\\', '/'))!);
+            return CookedFrom(Path.GetDirectoryName(trimmed)!);
         // The last fallbacks accept a parent folder or a Steam library root as well as the game
         // folder itself.
         return CookedFrom(p)
