@@ -191,10 +191,10 @@ internal static class GamePaths
             if (File.Exists(backup)) continue;
             var current = Path.Combine(cooked, name);
             if (!File.Exists(current)) continue;
-            using var original = OpenPayload(name);
+            using var payload = OpenPayload(name);
             // A file the same size as the bundled one is taken to be already installed and is not
             // backed up.
-            if (original is not null && new FileInfo(current).Length == original.Length) continue;
+            if (payload is not null && new FileInfo(current).Length == payload.Length) continue;
             File.Copy(current, backup, false);
         }
         var marker = Path.Combine(BackupDir, "ok.txt");
@@ -264,8 +264,8 @@ internal static class GamePaths
     {
         try
         {
-            using var value = hive.OpenSubKey(key);
-            return value?.GetValue(name) as string;
+            using var subKey = hive.OpenSubKey(key);
+            return subKey?.GetValue(name) as string;
         }
         catch
         {
