@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 
@@ -279,7 +278,7 @@ internal static class GamePaths
         // File.OpenRead inline.
         using (stream)
         {
-            return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream));
+            return Convert.ToHexString(SHA256.HashData(stream));
         }
     }
 }
