@@ -1,10 +1,8 @@
 using System.Diagnostics;
-using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Microsoft.Win32;
 
@@ -146,7 +144,7 @@ public partial class MainWindow : Window
             return false;
         }
 
-        var loaded = false;
+        bool loaded;
         // Any file error while checking counts as not loaded so the timer tick never throws.
         try { loaded = GamePaths.IsLoaded(found.Game.Cooked); } catch { loaded = false; }
 
